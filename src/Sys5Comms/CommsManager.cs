@@ -1018,7 +1018,7 @@ namespace Sys5Comms
             });
         }
 
-        public static void SetBit(System5BitAddresses Address, Action CompletedEvent)
+        public static void SetBit(System5BitAddresses Address, Action CompletedEvent = null)
         {
             SetBit(_BitValues[(int)Address].Handle, CompletedEvent);
         }
@@ -1278,7 +1278,7 @@ namespace Sys5Comms
 
         }
 
-        public static void ReadRegister(System5Address AddressName, Action CompletedEvent)
+        public static void ReadRegister(System5Address AddressName, Action CompletedEvent = null)
         {
             if (!_Connected)
                 return;
@@ -1467,7 +1467,7 @@ namespace Sys5Comms
         /// CompletedEvent still fires and the mirror shows the default. Nothing is queued when
         /// disconnected, and then CompletedEvent never runs.
         /// </summary>
-        public static void WriteRegister(System5Address AddressName, int Value, Action CompletedEvent)
+        public static void WriteRegister(System5Address AddressName, int Value, Action CompletedEvent = null)
         {
             int Addr;
 

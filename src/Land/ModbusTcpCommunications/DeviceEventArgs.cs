@@ -61,7 +61,7 @@ namespace Land.ModbusTcpCommunications
         /// <remarks>If <paramref name="registerCount"/> is not 1, in a write operation event, 
         /// then <paramref name="data"/> must not be <c>null</c>.</remarks>
         public DeviceEventArgs(StatusCode statusCode, Operation operation, 
-            ushort startAddress, ushort registerCount, 
+            ushort startAddress = 0, ushort registerCount = 0, 
             Nullable<bool> isAsynchronous = null, short[] data = null)
         {
             // The data array is kept by reference, so later changes made by the caller show up in
