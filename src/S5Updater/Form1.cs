@@ -583,7 +583,7 @@ namespace S5Updater
                                 // The code array and the image array are indexed together. If the
                                 // image array is shorter, the write throws, and that is reported
                                 // as an unpacking error.
-                                string df = "Disp " + this.updatePackage.DisplayFirmwareCountryCodes[i] + " fw.4xe";
+                                string df = "Disp " + this.updatePackage.DisplayFirmwareCountryCodes[i] + " fw.4XE";
                                 df = Path.Combine(this.updPath, df);
                                 File.WriteAllBytes(df, this.updatePackage.DisplayFirmwareFile[i]);
 
