@@ -148,6 +148,8 @@ namespace Land.ModbusTcpCommunications{
 
         internal void ConnectionCallback(IAsyncResult ar)
         {
+            // The connection can complete before BeginConnect has set timeoutTimer under syncObj.
+            lock (syncObj) { }
             try
             {
                 timeoutTimer.Dispose();
