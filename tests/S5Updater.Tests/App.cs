@@ -36,7 +36,11 @@ namespace S5Updater.Tests
                 File.Delete(old);
             Assert.True(Contents.SavePackage(Package));
             var domain = AppDomain.CreateDomain("S5Updater", null, new AppDomainSetup { ApplicationBase = Dir });
-            var thread = new Thread(() => domain.ExecuteAssembly(Path.Combine(Dir, "S5Updater.exe"))) { IsBackground = true };
+            var thread = new Thread(() =>
+            {
+                try { domain.ExecuteAssembly(Path.Combine(Dir, "S5Updater.exe")); }
+                catch (Exception e) { Console.WriteLine("S5Updater ended: " + e); }
+            }) { IsBackground = true };
             thread.SetApartmentState(ApartmentState.STA);
             thread.Start();
             Window = (Driver)domain.CreateInstanceAndUnwrap(typeof(Driver).Assembly.FullName, typeof(Driver).FullName);

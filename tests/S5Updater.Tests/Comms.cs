@@ -1,5 +1,8 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Land.ModbusTcpCommunications;
 using Sys5Comms;
@@ -14,15 +17,29 @@ namespace S5Updater.Tests
     {
         public static readonly IPAddress Instrument = IPAddress.Parse("10.99.0.2");
 
-        public static void Connect()
+        /// <summary>
+        /// Starts the comms thread and waits for OnNewConnection, raised once the firmware version
+        /// is read.
+        /// </summary>
+        public static void Connect(IPAddress address = null)
         {
             CommsManager.Init("");
             CommsManager.OnInvokeAction = a => a();
-            CommsManager.ipAddress = Instrument;
+            CommsManager.ipAddress = address ?? Instrument;
+            var connected = new ManualResetEventSlim();
+            Action raised = connected.Set;
+            CommsManager.OnNewConnection += raised;
             CommsManager.StartBGConnectionManager();
-            for (int i = 0; i < 100 && !CommsManager.isConnected; i++)
-                Thread.Sleep(100);
+            Assert.True(connected.Wait(10000));
+            CommsManager.OnNewConnection -= raised;
             Assert.True(CommsManager.isConnected);
+        }
+
+        public static void Until(Func<bool> condition, int seconds = 10)
+        {
+            for (int i = 0; i < seconds * 20 && !condition(); i++)
+                Thread.Sleep(50);
+            Assert.True(condition());
         }
 
         /// <summary>
@@ -33,6 +50,21 @@ namespace S5Updater.Tests
             var done = new ManualResetEventSlim();
             operation(done.Set);
             Assert.True(done.Wait(10000));
+        }
+
+        /// <summary>
+        /// Starts another instrument stand-in, on this side's own addresses.
+        /// </summary>
+        public static Process StartInstrument()
+        {
+            string stub = Path.Combine(App.Dir, "..", "..", "..", "..", "..", "stubs", "instrument.py");
+            var process = Process.Start(new ProcessStartInfo("python3", "\"" + stub + "\" " + Path.GetTempFileName()) { UseShellExecute = false });
+            Until(() =>
+            {
+                try { using (new TcpClient("127.0.0.1", 502)) return true; }
+                catch (SocketException) { return false; }
+            });
+            return process;
         }
 
         /// <summary>

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
 using System.Threading;
+using Land.ModbusTcpCommunications;
 using Sys5Comms;
 using Xunit;
 
@@ -67,6 +70,140 @@ namespace S5Updater.Tests
             gate.Set();
             Comms.Done(d => CommsManager.ReadRegisters(3, 1, d));
             Assert.Equal(new[] { "P", "A", "B" }, order);
+        }
+    
+        [Fact]
+        public void BitsSetClearAndCheckByHandleAndByName()
+        {
+            Comms.Connect();
+            Comms.Done(d => CommsManager.WriteRegister(System5Address.Requests, 8, d));
+            Comms.Done(d => CommsManager.SetBit(System5BitAddresses.AteForceRead, d));
+            Comms.Done(d => CommsManager.SetBit("jpegrequest", d));
+            Assert.Equal(14, Comms.Registers(22, 1)[0]);
+            Assert.True(CommsManager.CheckBit(System5BitAddresses.AteForceRead));
+            Comms.Done(d => CommsManager.ClearBit(System5BitAddresses.AteForceRead, d));
+            Assert.Equal(10, Comms.Registers(22, 1)[0]);
+            Assert.False(CommsManager.CheckBit("AteForceRead"));
+            Assert.True(CommsManager.CheckBit("JPEGRequest"));
+            Comms.Done(d => CommsManager.ClearBit("JPEGRequest", d));
+            Assert.Equal(8, Comms.Registers(22, 1)[0]);
+            Assert.True(CommsManager.CheckBit("NoSuchBit"));
+        }
+
+        [Fact]
+        public void CheckSetRegisterWritesUntilTheValueIsThere()
+        {
+            Comms.Connect();
+            int value = CommsManager.GetValueOf(System5Address.Det2Emiss) + 1;
+            Assert.False(CommsManager.CheckSetRegister(System5Address.Det2Emiss, value));
+            Comms.Until(() => CommsManager.CheckSetRegister(System5Address.Det2Emiss, value));
+            Assert.Equal(value, Comms.Registers(31, 1)[0]);
+        }
+
+        [Fact]
+        public void WriteLogHoldsEachWrittenAddressOnce()
+        {
+            Comms.Connect();
+            CommsManager.LogWrites = true;
+            CommsManager.ClearWriteLog();
+            CommsManager.WriteRegister(System5Address.Det1Emiss, 1);
+            CommsManager.WriteRegisters(30, 2, new short[] { 2, 3 }, null);
+            Comms.Done(d => CommsManager.WriteRegister(System5Address.Det2Emiss, 4, d));
+            Assert.Equal(new[] { 30, 31 }, CommsManager.GetWrittenAddressList());
+            CommsManager.ClearWriteLog();
+            Assert.Empty(CommsManager.GetWrittenAddressList());
+            CommsManager.LogWrites = false;
+        }
+
+        [Fact]
+        public void RawDataModeHidesTheTemperatureUnit()
+        {
+            Comms.Connect();
+            CommsManager.RawDataMode = true;
+            Comms.Until(() => CommsManager.TemperatureUnit == "" && (Comms.Registers(33, 1)[0] & 1) == 1);
+            Comms.Until(() => Comms.Registers(32, 1)[0] == 'C');
+            CommsManager.RawDataMode = false;
+            Comms.Until(() => CommsManager.TemperatureUnit == "C");
+            Assert.False(CommsManager.RawDataMode);
+            Assert.Equal(0, Comms.Registers(33, 1)[0] & 1);
+        }
+
+        [Fact]
+        public void LosingTheInstrumentRaisesOnConnectionLost()
+        {
+            var local = Comms.StartInstrument();
+            Comms.Connect(IPAddress.Loopback);
+            var lost = new ManualResetEventSlim();
+            Action raised = lost.Set;
+            CommsManager.OnConnectionLost += raised;
+            local.Kill();
+            local.WaitForExit();
+            CommsManager.ReadRegister(System5Address.Status);
+            Assert.True(lost.Wait(20000));
+            CommsManager.OnConnectionLost -= raised;
+            Assert.False(CommsManager.isConnected);
+        }
+
+        [Fact]
+        public void LogTakesNewSamplesFromTheRing()
+        {
+            Comms.Connect();
+            using (var instrument = new ModbusInstrument())
+            {
+                instrument.Connect(Comms.Instrument);
+                instrument.Write(105, 98);
+                CommsManager.LogEnabled = true;
+                Thread.Sleep(1000);
+                instrument.Write(101, 215);
+                foreach (int ring in new[] { 108, 208, 308 })
+                {
+                    instrument.Write((ushort)(ring + 98), 2, new short[] { (short)(ring + 1000), (short)(ring + 1001) });
+                    instrument.Write((ushort)ring, (short)(ring + 1002));
+                }
+                instrument.Write(105, 1);
+                Comms.Until(() => CommsManager.LogLength == 3);
+                var entries = Enumerable.Range(0, 3).Select(CommsManager.GetLogEntry).ToArray();
+                Assert.Equal(new[] { 110.8f, 110.9f, 111.0f }, entries.Select(e => e.Value));
+                Assert.Equal(new[] { 120.8f, 120.9f, 121.0f }, entries.Select(e => e.D1Value));
+                Assert.Equal(new[] { 130.8f, 130.9f, 131.0f }, entries.Select(e => e.D2Value));
+                Assert.All(entries, e => Assert.True(e.Connected && e.Ambient == 21.5f));
+                CommsManager.LogEnabled = false;
+            }
+        }
+
+        [Fact]
+        public void LogMarksEntriesNotConnectedWithoutAnInstrument()
+        {
+            CommsManager.Init("");
+            CommsManager.ipAddress = IPAddress.Loopback;
+            CommsManager.StartBGConnectionManager();
+            Thread.Sleep(500);
+            CommsManager.LogEnabled = true;
+            Comms.Until(() => CommsManager.LogLength > 2);
+            Assert.False(CommsManager.GetLogEntry(0).Connected);
+            CommsManager.LogEnabled = false;
+        }
+
+        [Theory]
+        [InlineData(512, 512, 0, 5)]
+        [InlineData(768, 512, 2, 5)]
+        [InlineData(0, 0, 5, 10)]
+        public void RequestImageCallsBackWhenTheTransferEnds(int status, int then, int atLeast, int within)
+        {
+            Comms.Connect();
+            using (var instrument = new ModbusInstrument())
+            {
+                instrument.Connect(Comms.Instrument);
+                instrument.Write(1224, (short)status);
+                var done = new ManualResetEventSlim();
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                CommsManager.RequestImage(done.Set);
+                Thread.Sleep(atLeast * 1000);
+                Assert.False(done.IsSet);
+                instrument.Write(1224, (short)then);
+                Assert.True(done.Wait(within * 1000));
+                Assert.True(Comms.Registers(22, 1)[0] % 4 / 2 == 1);
+            }
         }
     }
 }

@@ -74,7 +74,7 @@ namespace S5Updater.Tests
         [Fact]
         public void GoUpdatesTheInstrument()
         {
-            int from = LogLength();
+            int from = LogLength(), language = Comms.Registers(20, 1)[0], emissivity = Comms.Registers(30, 1)[0];
             bool closable, matrix;
             var seen = app.Window.Go(app.Package, Instrument, out closable, out matrix);
 
@@ -96,7 +96,7 @@ namespace S5Updater.Tests
             Assert.Equal(3, writes.Skip(de).Count(l => l.StartsWith("write 1000 110 ")));
             Assert.Equal(writes.Count(l => l.StartsWith("write 1000 110 ")), writes.Count(l => l.StartsWith("write 1110 19 ")));
             // Emissivity and language restored, then the display reload request.
-            Assert.Equal(new[] { "write 30 1 0", "write 20 1 1", "write 22 1 8" }, writes.Skip(writes.Count - 3));
+            Assert.Equal(new[] { "write 30 1 " + emissivity, "write 20 1 " + language, "write 22 1 8" }, writes.Skip(writes.Count - 3));
         }
 
         [Theory]
