@@ -1,6 +1,3 @@
-using System;
-using System.Net;
-
 namespace Land.ModbusTcpCommunications
 {
     /// <summary>
@@ -8,11 +5,5 @@ namespace Land.ModbusTcpCommunications
     /// </summary>
     public interface ILandModbus
     {
-        event EventHandler<DeviceEventArgs> DeviceEvent;
-        bool IsConnected { get; }
-        DeviceEventArgs Connect(IPAddress address);
-        DeviceEventArgs Disconnect();
-        DeviceEventArgs Read(ushort startAddress, ushort registerCount, out short[] values);
-        DeviceEventArgs Write(ushort startAddress, ushort registerCount, short[] values);
     }
 }
