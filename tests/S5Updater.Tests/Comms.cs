@@ -68,6 +68,14 @@ namespace S5Updater.Tests
         }
 
         /// <summary>
+        /// The stand-in's output, one line a write.
+        /// </summary>
+        public static string[] Log()
+        {
+            return File.ReadAllLines(Environment.GetEnvironmentVariable("S5_INSTRUMENT_LOG"));
+        }
+
+        /// <summary>
         /// Reads registers straight from the stand-in.
         /// </summary>
         public static short[] Registers(int start, int count)

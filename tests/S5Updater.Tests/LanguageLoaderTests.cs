@@ -50,8 +50,7 @@ namespace S5Updater.Tests
             Assert.All(block.Skip(1).Take(127), w => Assert.Equal(-1, w));
             Assert.Equal(0x0011, block[128]);
             // The first block went out before it, low byte first.
-            var log = File.ReadAllLines(Environment.GetEnvironmentVariable("S5_INSTRUMENT_LOG"));
-            var first = log.Last(l => l.StartsWith("write " + buffer + " 110 ") && !l.EndsWith(" 65535 65535"));
+            var first = Comms.Log().Last(l => l.StartsWith("write " + buffer + " 110 ") && !l.EndsWith(" 65535 65535"));
             Assert.Equal((bytes[0] | bytes[1] << 8).ToString(), first.Split(' ')[3]);
         }
     
@@ -60,15 +59,14 @@ namespace S5Updater.Tests
         {
             File.WriteAllBytes(Path.Combine(dir, "Disp FR.4XE"), App.Bytes(600, 10));
             File.WriteAllBytes(Path.Combine(dir, "Disp UK.4XE"), App.Bytes(300, 11));
-            var log = Environment.GetEnvironmentVariable("S5_INSTRUMENT_LOG");
-            int from = File.ReadAllLines(log).Length;
+            int from = Comms.Log().Length;
             Comms.Connect();
             var loader = new LanguageLoader(dir);
             Comms.Done(d => loader.LoadAllLanguages(d));
-            var writes = File.ReadAllLines(log).Skip(from).Select(l => string.Join(" ", l.Split(' ').Take(3)))
+            var writes = Comms.Log().Skip(from).Select(l => string.Join(" ", l.Split(' ').Take(3)))
                 .Where(l => l.StartsWith("write 20 ") || l == "write 1000 110").ToArray();
             Assert.Equal(new[] { "write 20 1", "write 1000 110", "write 1000 110", "write 20 1" }.Concat(Enumerable.Repeat("write 1000 110", 3)), writes);
-            Assert.Contains("write 20 1 4", File.ReadAllLines(log).Skip(from));
+            Assert.Contains("write 20 1 4", Comms.Log().Skip(from));
 
             // The highest language with a file is written and read back.
             bool? supported = null;

@@ -21,7 +21,7 @@ namespace S5Updater.Tests
                 Assert.True(instrument.Connect(Comms.Instrument).Succeeded);
                 Assert.True(instrument.IsConnected);
                 var values = Enumerable.Range(1, 250).Select(i => (short)(i * 100)).ToArray();
-                int from = File.ReadAllLines(Environment.GetEnvironmentVariable("S5_INSTRUMENT_LOG")).Length;
+                int from = Comms.Log().Length;
                 Assert.True(instrument.Write(2000, 250, values).Succeeded);
                 Assert.True(instrument.Write(2300, -2).Succeeded);
 
@@ -31,7 +31,7 @@ namespace S5Updater.Tests
                 Assert.Equal(values, back);
                 Assert.True(instrument.Read(2300, out one).Succeeded);
                 Assert.Equal(-2, one);
-                var writes = File.ReadAllLines(Environment.GetEnvironmentVariable("S5_INSTRUMENT_LOG")).Skip(from)
+                var writes = Comms.Log().Skip(from)
                     .Select(l => string.Join(" ", l.Split(' ').Take(3)));
                 Assert.Equal(new[] { "write 2000 110", "write 2110 110", "write 2220 30", "write 2300 1" }, writes);
 

@@ -19,16 +19,6 @@ namespace S5Updater.Tests
             this.app = app;
         }
 
-        private static string[] LogSince(int line)
-        {
-            return File.ReadAllLines(Environment.GetEnvironmentVariable("S5_INSTRUMENT_LOG")).Skip(line).ToArray();
-        }
-
-        private static int LogLength()
-        {
-            return LogSince(0).Length;
-        }
-
         [Fact]
         public void StartFillsThePackageBoxFromThePackageBesideTheExe()
         {
@@ -74,7 +64,7 @@ namespace S5Updater.Tests
         [Fact]
         public void GoUpdatesTheInstrument()
         {
-            int from = LogLength(), language = Comms.Registers(20, 1)[0], emissivity = Comms.Registers(30, 1)[0];
+            int from = Comms.Log().Length, language = Comms.Registers(20, 1)[0], emissivity = Comms.Registers(30, 1)[0];
             bool closable, matrix;
             var seen = app.Window.Go(app.Package, Instrument, out closable, out matrix);
 
@@ -88,7 +78,7 @@ namespace S5Updater.Tests
             Assert.Contains(seen, s => s.StartsWith("Programming main firmware\r\n[#"));
 
             Assert.Equal(app.Contents.MainFirmwareFile, File.ReadAllBytes(Environment.GetEnvironmentVariable("S5_FIRMWARE_OUT")));
-            var writes = LogSince(from).Where(l => l.StartsWith("write ")).ToList();
+            var writes = Comms.Log().Skip(from).Where(l => l.StartsWith("write ")).ToList();
             // Each language: its number, then one 129-register block (110 + 19) per 256 bytes.
             int uk = writes.IndexOf("write 20 1 1"), de = writes.IndexOf("write 20 1 3");
             Assert.True(0 <= uk && uk < de);
