@@ -1549,6 +1549,9 @@ namespace Sys5Comms
 
         public static void ShowModbusMonitor()
         {
+            ModbusViewWindow window = new ModbusViewWindow();
+            window.Closed += ModbusViewWindow_Closed;
+            window.Show();
         }
 
         private static void ModbusViewWindow_Closed(object sender, EventArgs e)

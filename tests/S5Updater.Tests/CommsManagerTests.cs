@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Threading;
+using System.Windows.Forms;
 using Land.ModbusTcpCommunications;
 using Sys5Comms;
 using Xunit;
@@ -113,6 +114,32 @@ namespace S5Updater.Tests
             CommsManager.ClearWriteLog();
             Assert.Empty(CommsManager.GetWrittenAddressList());
             CommsManager.LogWrites = false;
+        }
+
+        [Fact]
+        public void ModbusMonitorShowsTheMirrorAndFollowsWrites()
+        {
+            Comms.Connect();
+            Comms.Done(d => CommsManager.WriteRegister(System5Address.Det1Emiss, 950, d));
+            ModbusViewWindow window = null;
+            var thread = new Thread(() =>
+            {
+                CommsManager.ShowModbusMonitor();
+                window = Application.OpenForms.OfType<ModbusViewWindow>().Single();
+                Application.Run();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            Func<string> row = () => (string)window.Invoke((Func<string>)(() =>
+            {
+                var item = ((ListView)window.Controls[0]).Items[(int)System5Address.Det1Emiss];
+                return item.Text + " " + item.SubItems[1].Text + " " + item.SubItems[2].Text;
+            }));
+            Comms.Until(() => window != null && window.IsHandleCreated && row() == "Det1Emiss 30 950");
+            Comms.Done(d => CommsManager.WriteRegister(System5Address.Det1Emiss, 900, d));
+            Comms.Until(() => row() == "Det1Emiss 30 900", 1);
+            window.Invoke((Action)(() => { window.Close(); Application.ExitThread(); }));
+            thread.Join();
         }
 
         [Fact]
