@@ -168,7 +168,7 @@ namespace S5Updater.Tests
             CommsManager.ReadRegister(System5Address.Status);
             Assert.True(lost.Wait(20000));
             CommsManager.OnConnectionLost -= raised;
-            Assert.False(CommsManager.isConnected);
+            Comms.Until(() => !CommsManager.isConnected);
         }
 
         [Fact]
