@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Reflection;
+using System.Resources;
 using System.Threading;
 using System.Windows.Forms;
 using Land.ModbusTcpCommunications;
@@ -36,6 +38,21 @@ namespace S5Updater.Tests
             Assert.Equal(CommsManager.GetAddressOf(System5Address.Requests), jpeg.Address);
             Assert.Equal(1, jpeg.BitNumber);
             Assert.Equal(33, CommsManager.GetBitParams(System5BitAddresses.RawMode).Address);
+        }
+
+        [Fact]
+        public void AMapHandedInIsTheBaseMapUntilInitWithNone()
+        {
+            // A connection to firmware 1 or later overlays v1 on any base map; start unconnected.
+            typeof(CommsManager).GetField("_FWVer", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0.0);
+            string map = new ResourceManager("S5Updater.Addresses", typeof(CommsManager).Assembly).GetString("v1");
+            CommsManager.Init(map.Replace("Det1Emiss,30,", "Det1Emiss,130,").Replace("Requests,22,", "Requests,122,"));
+            Assert.Equal(130, CommsManager.GetAddressOf(System5Address.Det1Emiss));
+            Assert.Equal(122, CommsManager.GetBitParams(System5BitAddresses.JPEGRequest).Address);
+
+            CommsManager.Init("");
+            Assert.Equal(30, CommsManager.GetAddressOf(System5Address.Det1Emiss));
+            Assert.Equal(22, CommsManager.GetBitParams(System5BitAddresses.JPEGRequest).Address);
         }
 
         [Fact]
