@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
 using System.Threading;
 using Land.ModbusTcpCommunications;
 using Xunit;
@@ -37,10 +39,10 @@ namespace S5Updater.Tests
                 // Register numbers start at 1.
                 Assert.Equal(StatusCode.InvalidParameters,
                     Assert.Throws<DeviceException>(() => instrument.Read(0, out one)).EventInformation.StatusCode);
-                // The stand-in refuses registers past its bank.
+                // The stand-in refuses registers past its bank, with exception code 2.
                 var refused = instrument.Read(2990, 20, out back);
                 Assert.True(refused.Failed);
-                Assert.Equal("The operation failed. (4)" + NL + "Synchronous read of 20 register(s) from address 2990.", refused.ToString("mo", null));
+                Assert.Equal("The supplied parameters are invalid. (2)" + NL + "Synchronous read of 20 register(s) from address 2990.", refused.ToString("mo", null));
 
                 Assert.True(instrument.Disconnect().Succeeded);
                 Assert.False(instrument.IsConnected);
@@ -73,6 +75,40 @@ namespace S5Updater.Tests
                 Assert.True(instrument.BeginRead(2401).Succeeded);
                 Assert.True(raised.WaitOne(3000));
                 Assert.EndsWith("Data: 0xFFFF", events.Last().ToString("o", null));
+
+                Assert.True(instrument.BeginRead(2990, 20).Succeeded);
+                Assert.True(raised.WaitOne(3000));
+                Assert.Equal("The supplied parameters are invalid. (2)", events.Last().ToString());
+            }
+        }
+
+        [Fact]
+        public void LateRepliesAndClosedLinksGiveNoWrongData()
+        {
+            var local = Comms.StartInstrument();
+            Action<string> signal = s => Process.Start("kill", "-" + s + " " + local.Id).WaitForExit();
+            using (var instrument = new ModbusInstrument())
+            {
+                Assert.True(instrument.Connect(IPAddress.Loopback).Succeeded);
+                Assert.True(instrument.Write(2500, 2, new short[] { 111, 222 }).Succeeded);
+                // The instrument stalls past the timeout, then answers the request it missed.
+                short value;
+                signal("STOP");
+                Assert.Equal(StatusCode.OperationFailed, instrument.Read(2500, out value).StatusCode);
+                signal("CONT");
+                Thread.Sleep(300);
+                Assert.True(instrument.Read(2501, out value).Succeeded);
+                Assert.Equal(222, value);
+
+                // The link closes during an asynchronous read.
+                var events = new List<DeviceEventArgs>();
+                var raised = new AutoResetEvent(false);
+                instrument.DeviceEvent += (s, e) => { events.Add(e); raised.Set(); };
+                local.Kill();
+                local.WaitForExit();
+                Assert.True(instrument.BeginRead(2500).Succeeded);
+                Assert.True(raised.WaitOne(3000));
+                Assert.Equal(StatusCode.OperationFailed, events.Last().StatusCode);
             }
         }
 

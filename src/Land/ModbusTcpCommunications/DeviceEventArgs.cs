@@ -229,7 +229,7 @@ namespace Land.ModbusTcpCommunications
         /// Gets the values to be written to the instrument, or the transient copies of values readback for confirmation.
         /// </summary>
         /// <remarks>Null where an operation is neither reading nor writing.</remarks>
-        private ReadOnlyCollection<short> Data
+        public ReadOnlyCollection<short> Data
         {
             get 
             {

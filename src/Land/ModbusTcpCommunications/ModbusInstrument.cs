@@ -120,7 +120,9 @@ namespace Land.ModbusTcpCommunications
             if (!this.IsConnected)
             {
                 // A new connection is made only when not connected. If a live connection exists it
-                // is kept, the address argument is ignored, and success is reported.
+                // is kept, the address argument is ignored, and success is reported. A connection
+                // left by a failed attempt or a dropped link is released first.
+                this.Disconnect();
                 this.connection = new TcpConnection(address, this.modbusTcpPort);
                 connection.DeviceEvent += OnDeviceEvent;
                 if (!connection.Connect()) return new DeviceEventArgs(StatusCode.OperationFailed, Operation.Connect, 0, 0, false);
@@ -138,6 +140,8 @@ namespace Land.ModbusTcpCommunications
         {
             if (!this.IsConnected)
             {
+                // An attempt still pending, or a connection that failed, is released first.
+                this.Disconnect();
                 this.connection = new TcpConnection(address, this.modbusTcpPort);
                 connection.DeviceEvent += OnDeviceEvent;
                 if (!connection.BeginConnect()) return new DeviceEventArgs(StatusCode.OperationFailed, Operation.Connect, 0, 0, false);

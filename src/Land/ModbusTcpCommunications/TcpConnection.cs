@@ -148,11 +148,12 @@ namespace Land.ModbusTcpCommunications{
 
         internal void ConnectionCallback(IAsyncResult ar)
         {
-            // The connection can complete before BeginConnect has set timeoutTimer under syncObj.
+            // The connection can complete before BeginConnect has set timeoutTimer under syncObj,
+            // or within BeginConnect on its own thread, before the timer exists.
             lock (syncObj) { }
             try
             {
-                timeoutTimer.Dispose();
+                if (timeoutTimer != null) timeoutTimer.Dispose();
                 client.EndConnect(ar);
                 stream = client.GetStream();
                 inProgress = false;
@@ -177,7 +178,8 @@ namespace Land.ModbusTcpCommunications{
         {
             timeoutTimer.Dispose();
             IAsyncResult result = state as IAsyncResult;
-            if (result != null)
+            // A connection that has completed is left to ConnectionCallback.
+            if (result != null && !result.IsCompleted)
             {
                 try
                 {
@@ -220,9 +222,10 @@ namespace Land.ModbusTcpCommunications{
                     int bufferLength = SetupWriteBuffer(request);
                     stream.Write(writeBuffer, 0, bufferLength);
 
-                    // read from the stream
+                    // read from the stream: the MBAP header first, then as many bytes as its length
+                    // field gives (unit identifier and PDU), so an exception response ends early
                     int totalLength = 0;
-                    int expectedLength = mbapHeaderSize + request.ResponseSize;
+                    int expectedLength = mbapHeaderSize;
                     DateTime stopTime = DateTime.Now.AddSeconds(2.5);
                     while (totalLength < expectedLength)
                     {
@@ -230,6 +233,14 @@ namespace Land.ModbusTcpCommunications{
                         {
                             int numberOfBytesRead = stream.Read(readBuffer, totalLength, expectedLength - totalLength);
                             totalLength += numberOfBytesRead;
+                            if (totalLength == mbapHeaderSize)
+                                expectedLength = mbapHeaderSize - 1 + (readBuffer[4] << 8 | readBuffer[5]);
+                            // a late reply to an earlier request carries another transaction identifier
+                            if (totalLength == expectedLength && (readBuffer[0] != writeBuffer[0] || readBuffer[1] != writeBuffer[1]))
+                            {
+                                totalLength = 0;
+                                expectedLength = mbapHeaderSize;
+                            }
                         }
                         else
                         {
@@ -315,18 +326,31 @@ namespace Land.ModbusTcpCommunications{
         {
             try
             {
-                // end the asynchronous read
-                stream.EndRead(ar);
+                // end the asynchronous read, then read the rest of a reply that came in several
+                // segments, up to the length in its MBAP header; a closed connection reads 0 bytes
+                int totalLength = stream.EndRead(ar);
                 ModbusRequest request = ar.AsyncState as ModbusRequest; 
+                int expectedLength = mbapHeaderSize + request.ResponseSize;
+                while (totalLength < mbapHeaderSize || totalLength < mbapHeaderSize - 1 + (readBuffer[4] << 8 | readBuffer[5]))
+                {
+                    int numberOfBytesRead = stream.Read(readBuffer, totalLength, expectedLength - totalLength);
+                    if (numberOfBytesRead == 0) throw new System.IO.IOException();
+                    totalLength += numberOfBytesRead;
+                }
                 // extract the PDU
-                byte[] pdu = new byte[request.ResponseSize];
+                byte[] pdu = new byte[totalLength - mbapHeaderSize];
                 System.Array.Copy(readBuffer, mbapHeaderSize, pdu, 0, pdu.Length);
                 ModbusResponse response = new ModbusResponse(request, pdu); 
                 inProgress = false;
                 // raise an event
                 if (DeviceEvent != null)
                 {
-                    if (response.HasData)
+                    if (response.IsError)
+                    {
+                        DeviceEvent(this, new DeviceEventArgs(response.ExceptionCode, request.IsRead ? Operation.Read : Operation.Write,
+                            request.StartAddress, request.RegisterCount, true));
+                    }
+                    else if (response.HasData)
                     {
                         DeviceEvent(this, new DeviceEventArgs(StatusCode.Success, request.FunctionCode, request.StartAddress, 
                             request.RegisterCount, true, response.Data.ToArray()));
