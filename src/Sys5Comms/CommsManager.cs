@@ -784,10 +784,12 @@ namespace Sys5Comms
         /// </summary>
         public static void ClearQueue()
         {
-            // Pending commands are dropped by making the pointers equal. CommandQueueLength is
-            // recomputed by the comms thread.
-            Interlocked.Exchange(ref _CmdQReadPtr, 0);
-            Interlocked.Exchange(ref _CmdQWritePtr, 0);
+            // Pending commands, priority ones included, are dropped by making the pointers equal
+            // in one step under LockObj. CommandQueueLength is recomputed by the comms thread.
+            while (Interlocked.Exchange(ref LockObj, 1) == 1) ;
+            Interlocked.Exchange(ref _CmdQReadPtr, _CmdQWritePtr);
+            Interlocked.Exchange(ref _CmdPQReadPtr, _CmdPQWritePtr);
+            Interlocked.Exchange(ref LockObj, 0);
         }
     
         /// <summary>
@@ -818,6 +820,7 @@ namespace Sys5Comms
                     {
                         Interlocked.Exchange(ref _CmdQReadPtr, 0);
                         Interlocked.Exchange(ref _CmdQWritePtr, 0);
+                        Interlocked.Exchange(ref _CmdPQReadPtr, _CmdPQWritePtr);
                         Interlocked.Exchange(ref _PauseThreadsTimer, 0);
                         _RunBgThread = false;
                         _Connected = false;
@@ -1000,7 +1003,8 @@ namespace Sys5Comms
         {
             LogEnabled = false;
             _LogTimer.Reset();
-            _DataLog.Clear();
+            lock (_DataLog)
+                _DataLog.Clear();
         }
 
         /// <summary>
@@ -1753,7 +1757,7 @@ namespace Sys5Comms
                                 // default there.
                                 CommandPriorityQueue[_CmdPQWritePtr].Address = testAddr;
                                 CommandPriorityQueue[_CmdPQWritePtr].Length = 1;
-                                CommandPriorityQueue[_CmdPQWritePtr].OnCompleteAction = CompletedEvent;
+                                CommandPriorityQueue[_CmdPQWritePtr].OnCompleteAction = null;
                                 CommandPriorityQueue[_CmdPQWritePtr].Data = new Int16[0];
                                 CommandPriorityQueue[_CmdPQWritePtr].ActionOnCommsThread = false;
 
@@ -1927,8 +1931,12 @@ namespace Sys5Comms
                         // Snapshot, then clear, so logging carries on while a task converts the
                         // snapshot. LogOverflow is raised on that task, not on the logger or UI
                         // thread.
-                        LogEntryStruct[]  logArray = _DataLog.ToArray();
-                        _DataLog.Clear();
+                        LogEntryStruct[]  logArray;
+                        lock (_DataLog)
+                        {
+                            logArray = _DataLog.ToArray();
+                            _DataLog.Clear();
+                        }
                         Task.Factory.StartNew(() =>
                         {
                             DataLogItem[] logEntries = new DataLogItem[logArray.Length];
@@ -2035,19 +2043,20 @@ namespace Sys5Comms
                  // With 4 new samples and ResponseT 50, the offsets are 200, 150, 100 and 50 ms.
                  _logLastTicks = DateTime.Now.Ticks - (newLogs - i) * TimeSpan.FromMilliseconds(GetValueOf(System5Address.ResponseT)).Ticks;
 
-                _DataLog.Add(new LogEntryStruct
-                {
-                    Connected = true,
-                    LogValue = logData,
-                    LogAmbient = tempData,
-                    LogD1Val = logD1Data,
-                    LogD2Val = logD2Data,
-                    LogD1Emiss = D1Emiss,
-                    LogD2Emiss = D2Emiss,
-                    LogSignal = SignalStrength,
-                    LogTimeTicks = _logLastTicks
-                }
-                    );
+                lock (_DataLog)
+                    _DataLog.Add(new LogEntryStruct
+                    {
+                        Connected = true,
+                        LogValue = logData,
+                        LogAmbient = tempData,
+                        LogD1Val = logD1Data,
+                        LogD2Val = logD2Data,
+                        LogD1Emiss = D1Emiss,
+                        LogD2Emiss = D2Emiss,
+                        LogSignal = SignalStrength,
+                        LogTimeTicks = _logLastTicks
+                    }
+                        );
             }
             _previousLog = LogEntry;
 
@@ -2202,9 +2211,10 @@ namespace Sys5Comms
                                     _waitingQueueProcess = false;
                                     if (_Connected)
                                     {
-                                        OnExitWaitAction();
+                                        if (OnExitWaitAction != null)
+                                            OnExitWaitAction();
 
-                                        if (_queueExitAction != null)
+                                        if (_queueExitAction != null && OnInvokeAction != null)
                                             OnInvokeAction(_queueExitAction);
                                     }
                                 }
@@ -2249,6 +2259,8 @@ namespace Sys5Comms
                             CommandQueueLength = 0;
                             _CmdQReadPtr = 0;
                             _CmdQWritePtr = 0;
+                            // Priority entries drain only behind a main-queue command, so they go too.
+                            _CmdPQReadPtr = _CmdPQWritePtr;
                             TryDisconnect();
                             state = ConnectionStates.Connecting;
                             break;
@@ -2327,7 +2339,12 @@ namespace Sys5Comms
                                             {
                                                 _FWVer = newVer;
                                                 Console.WriteLine("CommsManager -> FIRMWARE SETTINGS Changing to use Version " + _FWVer +" addresses");
+                                                // Init resets these too; a wait or a log in progress goes on.
+                                                bool waiting = _waitingQueueProcess, logging = _LogEnabled, logWrites = _LogWrites;
                                                 Init();
+                                                _waitingQueueProcess = waiting;
+                                                _LogEnabled = logging;
+                                                _LogWrites = logWrites;
                                             }
                                             
                                             if (OnNewConnection != null)
@@ -2600,8 +2617,9 @@ namespace Sys5Comms
                                 _waitingQueueProcess = false;
                                 if (_Connected)
                                 {
-                                    OnExitWaitAction();
-                                    if (_queueExitAction != null)
+                                    if (OnExitWaitAction != null)
+                                        OnExitWaitAction();
+                                    if (_queueExitAction != null && OnInvokeAction != null)
                                         OnInvokeAction(_queueExitAction);
                                 }
                             }
@@ -2636,8 +2654,9 @@ namespace Sys5Comms
                 if (_waitingQueueProcess)
                 {
                     _waitingQueueProcess = false;
-                    OnExitWaitAction();
-                    if (_queueExitAction != null)
+                    if (OnExitWaitAction != null)
+                        OnExitWaitAction();
+                    if (_queueExitAction != null && OnInvokeAction != null)
                         OnInvokeAction(_queueExitAction);
                 }
 
@@ -2788,6 +2807,7 @@ namespace Sys5Comms
             {
                 if (_debugEnable) Console.WriteLine("CommsManager -> Connect failed");
             }
+            pingSender.Dispose();
 
             // Cleared on every attempt, so isConnected stays false until the password is written
             // again.
@@ -2808,6 +2828,10 @@ namespace Sys5Comms
             catch
             {
                 return false;
+            }
+            finally
+            {
+                pingSender.Dispose();
             }
         }
 

@@ -183,9 +183,27 @@ namespace S5Updater.Tests
             local.Kill();
             local.WaitForExit();
             CommsManager.ReadRegister(System5Address.Status);
+            // Queued behind the failing read, so it waits in the priority queue.
+            CommsManager.WriteRegistersPriority(60, 1, new short[] { 1 }, null);
             Assert.True(lost.Wait(20000));
             CommsManager.OnConnectionLost -= raised;
             Comms.Until(() => !CommsManager.isConnected);
+
+            // It connects again once the instrument is back.
+            local = Comms.StartInstrument();
+            Comms.Until(() => CommsManager.isConnected, 20);
+            CommsManager.StopBGConnectionManager();
+            local.Kill();
+        }
+
+        [Fact]
+        public void WaitForEmptyQueueCallsBackWithNoExitWaitAction()
+        {
+            Comms.Connect();
+            CommsManager.OnExitWaitAction = null;
+            CommsManager.ReadRegisters(1, 100, null);
+            Comms.Done(d => CommsManager.WaitForEmptyQueue(d));
+            Comms.Done(d => CommsManager.ReadRegister(System5Address.Status, d));
         }
 
         [Fact]
