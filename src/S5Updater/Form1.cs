@@ -114,22 +114,27 @@ namespace S5Updater
 
             string strHostName = Dns.GetHostName();
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
-            for (int i = 0; i < ipEntry.AddressList.Length; i++)
+            try
             {
-                if (ipEntry.AddressList[i].AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
-                    continue;
+                for (int i = 0; i < ipEntry.AddressList.Length; i++)
+                {
+                    if (ipEntry.AddressList[i].AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                        continue;
 
-                // Each IPv4 address is bound on ports 67 and 69 and then closed straight away.
-                // There is no catch, so if a port is already taken, the SocketException ends
-                // Form1_Load at this point.
-                UdpClient cl = new UdpClient(new IPEndPoint(ipEntry.AddressList[i], 67));
-                UdpClient cl2 = new UdpClient(new IPEndPoint(ipEntry.AddressList[i], 69));
-                cListip.Add(new IPEndPoint(ipEntry.AddressList[i], 67));
-                cl.EnableBroadcast = true;
+                    // Each IPv4 address is bound on ports 67 and 69 and then closed straight away.
+                    // A port already taken ends the binding; what was bound is still closed below.
+                    UdpClient cl = new UdpClient(new IPEndPoint(ipEntry.AddressList[i], 67));
+                    cList.Add(cl);
+                    UdpClient cl2 = new UdpClient(new IPEndPoint(ipEntry.AddressList[i], 69));
+                    cListip.Add(new IPEndPoint(ipEntry.AddressList[i], 67));
+                    cl.EnableBroadcast = true;
 
-                cList.Add(cl);
-                cList.Add(cl2);
-                Console.WriteLine("BootP: Opened listener on interface " + ipEntry.AddressList[i].ToString());
+                    cList.Add(cl2);
+                    Console.WriteLine("BootP: Opened listener on interface " + ipEntry.AddressList[i].ToString());
+                }
+            }
+            catch (SocketException)
+            {
             }
 
             for (int i = 0; i < cList.Count; i++)
@@ -171,6 +176,7 @@ namespace S5Updater
 
 
             gfx.Clear(Color.Transparent);
+            gfx.Dispose();
 
             Bitmap mk = Properties.Resources.SYSTEM5logoconcept;
 
@@ -446,14 +452,24 @@ namespace S5Updater
 
 
             // The steps run in order on a pool thread. A step returns true to advance and false to
-            // stop, and EndUpdate runs on both success and failure.
+            // stop; one that throws shows its error in red and stops. EndUpdate runs on both
+            // success and failure.
             Task.Factory.StartNew(() =>
             {
                 int step = 0;
 
                 while (true)
                 {
-                    bool b = UpdateSequence(step);
+                    bool b;
+                    try
+                    {
+                        b = UpdateSequence(step);
+                    }
+                    catch (Exception ex)
+                    {
+                        SetStatusText("Update error:\r\n" + ex.Message, Color.Red);
+                        b = false;
+                    }
                     if (!b)
                     {
                         EndUpdate();
@@ -470,8 +486,11 @@ namespace S5Updater
         /// </summary>
         private void EndUpdate()
         {
-            matrixTimer.Stop();
-            pictureBox2.Image = Properties.Resources.SYSTEM5logoconcept;
+            this.Invoke(new Action(() =>
+            {
+                matrixTimer.Stop();
+                pictureBox2.Image = Properties.Resources.SYSTEM5logoconcept;
+            }));
             CommsManager.StopBGConnectionManager();
 
             this.Invoke(new Action(() =>
@@ -519,7 +538,7 @@ namespace S5Updater
                         // Check the update package info
                         SetStatusText("Checking update package", Color.Black);
 
-                        var pkg = FirmwarePackage.OpenPackageFile(textBoxPackageFile.Text);
+                        var pkg = FirmwarePackage.OpenPackageFile((string)this.Invoke(new Func<string>(() => textBoxPackageFile.Text)));
                         if (pkg == null)
                         {
                             SetStatusText("Update package error", Color.Red);
@@ -535,7 +554,7 @@ namespace S5Updater
                         // Check the IP address
                         SetStatusText("Checking IP address..", Color.Black);
 
-                        string ipStr = this.textBoxIP.Text;
+                        string ipStr = (string)this.Invoke(new Func<string>(() => this.textBoxIP.Text));
 
                         if (!IPAddress.TryParse(ipStr, out this.s5ipa))
                         {

@@ -66,6 +66,8 @@ namespace S5Updater.Tests
 
         public Driver()
         {
+            // As under a debugger: a control touched off the window's thread throws.
+            Control.CheckForIllegalCrossThreadCalls = true;
             for (int i = 0; i < 300 && form == null; i++)
             {
                 Thread.Sleep(100);
