@@ -129,6 +129,8 @@ namespace Sys5Cal
         public void LoadAllLanguages(Action OnCompleteAction)
         {
             _ActiveLangNum = 0;
+            // A fault reported by an earlier load stops only that run.
+            _LoadFault = false;
             LoadAllGo(OnCompleteAction);
         }
 
@@ -162,11 +164,13 @@ namespace Sys5Cal
             _ActiveLangBytes = File.ReadAllBytes(FileName);
             _bytePointer = 0;
             _blockCount = 0;
+            pdone = 0;
+            pcountlast = 0;
             _ActiveDone = false;
             _LoadFault = false;
-            // A block is 128 words of 2 bytes each. The division truncates: 1000 bytes give 3
-            // here, while WriteBytes sends 4 blocks.
-            _tBlocks = _ActiveLangBytes.Length / 2 / 128;
+            // A block is 128 words of 2 bytes each, and a part block is sent as a whole one:
+            // 1000 bytes give 4.
+            _tBlocks = (_ActiveLangBytes.Length + 255) / 2 / 128;
 
             Thread.Sleep(200);
 
@@ -213,7 +217,7 @@ namespace Sys5Cal
 
             _ActiveDone = false;
             _LoadFault = false;
-            _tBlocks = _ActiveLangBytes.Length / 2 / 128;
+            _tBlocks = (_ActiveLangBytes.Length + 255) / 2 / 128;
 
             // The language number selects the slot first. EODisplay is then cleared and, 200 ms
             // later, set to 0x12 before the first block is written.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Sys5Cal;
 using Sys5Comms;
 using Xunit;
@@ -62,6 +63,8 @@ namespace S5Updater.Tests
             int from = Comms.Log().Length;
             Comms.Connect();
             var loader = new LanguageLoader(dir);
+            // As left by an earlier load whose display reported a fault.
+            typeof(LanguageLoader).GetField("_LoadFault", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(loader, true);
             Comms.Done(d => loader.LoadAllLanguages(d));
             var writes = Comms.Log().Skip(from).Select(l => string.Join(" ", l.Split(' ').Take(3)))
                 .Where(l => l.StartsWith("write 20 ") || l == "write 1000 110").ToArray();
