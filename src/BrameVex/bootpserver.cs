@@ -57,6 +57,8 @@ namespace BrameVex
 			}
 			catch
 			{
+				foreach(UdpClient udpc in udpClients)
+					udpc.Close();
 				Console.WriteLine("BootP: Server Failed to start");
 			}
 		}
@@ -122,6 +124,7 @@ namespace BrameVex
 							AddressAllocated(udpLocalEndpoints[i].Address,newIP);
 						udpc.Send(udpPacket,udpPacket.Length,new IPEndPoint(IPAddress.Parse("255.255.255.255"),68));
 														
+						lock(udpClients)
 						for(int j=0;j<udpClients.Count;j++)
 						{
 							UdpClient u2=udpClients[j];
@@ -161,6 +164,7 @@ namespace BrameVex
 			
 			IPEndPoint rebootep=new IPEndPoint(IPAddress.Parse("255.255.255.255"),9);
 			
+			lock(udpClients)
 			for(i=0;i<udpClients.Count;i++)
 			{
 				Console.WriteLine("BootP: Sending boot message on "+udpLocalEndpoints[i].Address.ToString());

@@ -51,13 +51,13 @@ namespace BrameVex
                     fileData = File.ReadAllBytes(firmwareFile);
                 if (fileData.Length < 100)
                 {
-                    FlashError("File too short");
+                    GenerateError("File too short");
                     return;
                 }
             }
             catch
             {
-                FlashError("Unable to open firmware file");
+                GenerateError("Unable to open firmware file");
                 return;
             }
 
@@ -94,10 +94,11 @@ namespace BrameVex
                 {
                     bps.BroadcastBootMessage(targetMAC);
                 }
-                catch
+                catch (System.Exception e)
                 {
                     bps.Stop();
-                    GenerateError("Invalid MAC address");
+                    // An invalid MAC address gives "Invalid MAC address".
+                    GenerateError(e.Message);
                     return;
                 }
                 Thread.Sleep(100);
