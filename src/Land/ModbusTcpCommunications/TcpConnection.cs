@@ -86,6 +86,12 @@ namespace Land.ModbusTcpCommunications{
         {
             get { return inProgress; }
         }
+        // the length of the reply in readBuffer, from its MBAP header's length field (unit
+        // identifier and PDU)
+        private int ReplyLength
+        {
+            get { return mbapHeaderSize - 1 + (readBuffer[4] << 8 | readBuffer[5]); }
+        }
 
         #endregion // *** properties ***
 
@@ -148,9 +154,8 @@ namespace Land.ModbusTcpCommunications{
 
         internal void ConnectionCallback(IAsyncResult ar)
         {
-            // The connection can complete before BeginConnect has set timeoutTimer under syncObj,
-            // or within BeginConnect on its own thread, before the timer exists.
-            lock (syncObj) { }
+            // The connection can complete before BeginConnect has set timeoutTimer; that timer
+            // then finds the connect completed and leaves it alone.
             try
             {
                 if (timeoutTimer != null) timeoutTimer.Dispose();
@@ -234,7 +239,7 @@ namespace Land.ModbusTcpCommunications{
                             int numberOfBytesRead = stream.Read(readBuffer, totalLength, expectedLength - totalLength);
                             totalLength += numberOfBytesRead;
                             if (totalLength == mbapHeaderSize)
-                                expectedLength = mbapHeaderSize - 1 + (readBuffer[4] << 8 | readBuffer[5]);
+                                expectedLength = ReplyLength;
                             // a late reply to an earlier request carries another transaction identifier
                             if (totalLength == expectedLength && (readBuffer[0] != writeBuffer[0] || readBuffer[1] != writeBuffer[1]))
                             {
@@ -331,7 +336,7 @@ namespace Land.ModbusTcpCommunications{
                 int totalLength = stream.EndRead(ar);
                 ModbusRequest request = ar.AsyncState as ModbusRequest; 
                 int expectedLength = mbapHeaderSize + request.ResponseSize;
-                while (totalLength < mbapHeaderSize || totalLength < mbapHeaderSize - 1 + (readBuffer[4] << 8 | readBuffer[5]))
+                while (totalLength < mbapHeaderSize || totalLength < ReplyLength)
                 {
                     int numberOfBytesRead = stream.Read(readBuffer, totalLength, expectedLength - totalLength);
                     if (numberOfBytesRead == 0) throw new System.IO.IOException();
