@@ -2499,7 +2499,7 @@ namespace Sys5Comms
                                                 Console.WriteLine("CommsManager -> COMMS THREAD -> ERROR Invalid Parameters");
                                             }
 
-                                            if (err.StatusCode != 0)
+                                            if (err.StatusCode != StatusCode.Success)
                                             {
                                                 Console.WriteLine("CommsManager -> COMMS THREAD -> BAD Status Code: " + err.StatusCode);
                                             }
@@ -2711,7 +2711,7 @@ namespace Sys5Comms
 
             _ModRegs[index] = value;
 
-            if (index == _AddressValues[8].Address)
+            if (index == GetAddressOf(System5Address.CorF))
             {
                 if (CheckBit("RawMode") == false)
                     _ActiveUnit = ((char)GetValueOf(System5Address.CorF)).ToString();
