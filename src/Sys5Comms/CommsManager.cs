@@ -372,7 +372,6 @@ namespace Sys5Comms
             AddressValueStruct[] tempAddrVal = new AddressValueStruct[entryLines.Length];
 
             int entryCount = 0;
-            CultureInfo ci = CultureInfo.GetCultureInfo("en");
 
             _minVerAddrs.Clear();
 
@@ -695,11 +694,9 @@ namespace Sys5Comms
                 }
                 else
                 {
-                    int Value = 0;
                     // The low word is cast to ushort so its sign is not extended. Low 0xFFFF
                     // (short −1) and high 0x0001 give 65535 + 65536 = 131071.
-                    Value = (int)((ushort)(_ModRegs[_AddressValues[AddressIndex].Address]) + ((_ModRegs[_AddressValues[AddressIndex].Address + 1]) << 16));
-                    return Value;
+                    return (ushort)_ModRegs[_AddressValues[AddressIndex].Address] + (_ModRegs[_AddressValues[AddressIndex].Address + 1] << 16);
                 }
 
             }
@@ -732,7 +729,7 @@ namespace Sys5Comms
         {
             // Spinlock 
             while (Interlocked.Exchange(ref _WriteListLock, 1) == 1) ;
-            int[] returnVal = (int[])_WritesList.ToArray().Clone();
+            int[] returnVal = _WritesList.ToArray();
             Interlocked.Exchange(ref _WriteListLock, 0);
             return returnVal;
         }
@@ -1399,7 +1396,7 @@ namespace Sys5Comms
                 CommandPriorityQueue[_CmdPQWritePtr].Address = StartAddr;
                 CommandPriorityQueue[_CmdPQWritePtr].Length = Length;
                 CommandPriorityQueue[_CmdPQWritePtr].OnCompleteAction = CompletedEvent;
-                CommandPriorityQueue[_CmdPQWritePtr].Data = (short[])Data.Clone(); ;
+                CommandPriorityQueue[_CmdPQWritePtr].Data = (short[])Data.Clone();
                 CommandPriorityQueue[_CmdPQWritePtr].ActionOnCommsThread = false;
 
                 _CmdPQWritePtr++;
@@ -2367,7 +2364,7 @@ namespace Sys5Comms
                                     if (_debugEnable) Console.WriteLine("CommsManager -> Monitor Request");
                                     // Single-register read to keep traffic on the link; its result
                                     // is not used.
-                                    DeviceEventArgs TestData = _Instrument.Read(1, out ModbusData);
+                                    _Instrument.Read(1, out ModbusData);
 
                                 }
 
