@@ -96,7 +96,7 @@ namespace S5Updater
             gfx1.CompositingQuality = CompositingQuality.GammaCorrected;
 
 
-            matrixTimer.Tick += MatixTimer_Tick;
+            matrixTimer.Tick += MatrixTimer_Tick;
             matrixTimer.Interval = 30;
             // Rows are spaced 3 px tighter than the measured text height. fntHeight must stay
             // positive, or the row loop in the timer never advances.
@@ -110,7 +110,6 @@ namespace S5Updater
 
 
             List<UdpClient> cList = new List<UdpClient>();
-            List<IPEndPoint> cListip = new List<IPEndPoint>();
 
             string strHostName = Dns.GetHostName();
             IPHostEntry ipEntry = Dns.GetHostEntry(strHostName);
@@ -126,7 +125,6 @@ namespace S5Updater
                     UdpClient cl = new UdpClient(new IPEndPoint(ipEntry.AddressList[i], 67));
                     cList.Add(cl);
                     UdpClient cl2 = new UdpClient(new IPEndPoint(ipEntry.AddressList[i], 69));
-                    cListip.Add(new IPEndPoint(ipEntry.AddressList[i], 67));
                     cl.EnableBroadcast = true;
 
                     cList.Add(cl2);
@@ -206,7 +204,7 @@ namespace S5Updater
         /// <summary>
         /// Timer draws the text
         /// </summary>
-        private void MatixTimer_Tick(object sender, EventArgs e)
+        private void MatrixTimer_Tick(object sender, EventArgs e)
         {
 
             redrawCounter++;
