@@ -154,8 +154,7 @@ namespace Sys5Cal
             // A call made while a load is active is dropped, and OnCompleteAction never runs.
             if (!_ActiveDone) return;
 
-            bool LangFileFound = File.Exists(FileName);
-            if (!LangFileFound)
+            if (!File.Exists(FileName))
             {
                 OnCompleteAction();
                 return;
