@@ -110,7 +110,7 @@ namespace BrameVex{
                             {
                                 if (recPacket.Length < 4)
                                     break;
-                                int blockNum = ((int)recPacket[2] << 8) + (int)recPacket[3];
+                                int blockNum = (recPacket[2] << 8) + recPacket[3];
                                 blockNum++;
                                 byte[] txPacket = GenerateDataPacket(blockNum);
                                 if (txPacket == null)
